@@ -1,7 +1,6 @@
 using Verse;
 using RimWorld;
 using HarmonyLib;
-using Verse.AI;
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
