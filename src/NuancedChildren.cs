@@ -107,7 +107,7 @@ namespace NuancedChildren
 
       // Set only after the Adult getter is seen, so an earlier Humanlike check elsewhere in the
       // method is not taken as the insertion point.
-      bool flag = false;
+      bool adultSeen = false;
 
       var instList = new List<CodeInstruction>(instructions);
       var label = gen.DefineLabel();
@@ -120,7 +120,7 @@ namespace NuancedChildren
         //if (!victim.ageTracker.Adult && victim.RaceProps.Humanlike)
         //{ ... }   
 
-        if (instList[insertIndex].opcode == OpCodes.Callvirt && (MethodInfo)instList[insertIndex].operand == Humanlike && flag == true)
+        if (instList[insertIndex].opcode == OpCodes.Callvirt && (MethodInfo)instList[insertIndex].operand == Humanlike && adultSeen == true)
         {
           // Step over the Humanlike call and the instruction after it, so the check sits inside
           // the child test.
@@ -144,7 +144,7 @@ namespace NuancedChildren
         // In the above, we also need to check that the earlier clause of the if statement is present, i.e. victim.ageTracker.Adult.
         else if (instList[insertIndex].opcode == OpCodes.Callvirt && (MethodInfo)instList[insertIndex].operand == Adult)
         {
-          flag = true; // The next humanlike call we see will be the start of our if statement.
+          adultSeen = true; // The next humanlike call we see will be the start of our if statement.
         }
       }
 
